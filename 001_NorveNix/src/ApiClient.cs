@@ -14,7 +14,7 @@ namespace NorveNix
     public static class ApiClient
     {
         private static readonly HttpClient client;
-        private static readonly string baseUrl = "https://vpn-service.example/api";
+        private static readonly string baseUrl = Environment.GetEnvironmentVariable("VPN_API_URL") ?? "https://vpn-service.example/api";
         private static string token = null;
 
         public static string Token => token;

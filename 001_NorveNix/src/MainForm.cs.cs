@@ -607,6 +607,27 @@ namespace NorveNix
 
         #region Keyboard Hook
 
+        private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+
+        private const int WH_KEYBOARD_LL = 13;
+        private const int WM_KEYDOWN = 0x0100;
+        private const int WM_KEYUP = 0x0101;
+        private readonly LowLevelKeyboardProc _proc;
+        private IntPtr _hookID = IntPtr.Zero;
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool UnhookWindowsHookEx(IntPtr hhk);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr GetModuleHandle(string lpModuleName);
+
         private void SetHook()
         {
             if (_hookID == IntPtr.Zero)
@@ -662,6 +683,25 @@ namespace NorveNix
         #endregion
 
         #region AI Button
+
+        private void CreateHeroAIPanel()
+        {
+            Panel geminiPanel = new Panel { Name = "geminiPanel", BackColor = bgColor, Padding = new Padding(52, 38, 52, 0) };
+            geminiPanel.Controls.Add(new Label { Text = "HeroAI", Font = new Font("Segoe UI", 16F, FontStyle.Bold), ForeColor = textColor, AutoSize = true, Location = new Point(52, 38) });
+            mainContentPanel.Controls.Add(geminiPanel);
+        }
+
+        private void PulseAnimationTimer_Tick(object sender, EventArgs e)
+        {
+            // Grows the button one pixel a tick for PulseAnimationSteps ticks, then shrinks it back.
+            int change = pulseGrowing ? 1 : -1;
+            floatingAiButton.Size = new Size(floatingAiButton.Width + change, floatingAiButton.Height + change);
+            UpdateFloatingAiButtonPosition();
+            if (++currentPulseStep < PulseAnimationSteps) return;
+            currentPulseStep = 0;
+            if (pulseGrowing) pulseGrowing = false;
+            else pulseAnimationTimer.Stop();
+        }
 
         private void CreateFloatingAiButton()
         {
@@ -764,6 +804,117 @@ namespace NorveNix
             currentAiButtonAnimationStep = 10;
             aiButtonAnimationTimer.Tag = "hide";
             aiButtonAnimationTimer.Start();
+        }
+        #endregion
+
+        #region Optimizer & Settings
+
+        private void CreateOptimizerContent()
+        {
+            Panel pnlOptimizerContent = new Panel { Name = "OptimizerContentPanel", BackColor = bgColor, Padding = new Padding(52, 38, 0, 0) };
+            mainContentPanel.Controls.Add(pnlOptimizerContent);
+
+            Label lblOptimizerTitle = new Label { Text = "Optimizer", Font = new Font("Segoe UI", 16F, FontStyle.Bold), ForeColor = textColor, AutoSize = true, Location = new Point(52, 38) };
+            optimizerStatusLabel = new Label { Font = new Font("Segoe UI", 10F), ForeColor = mutedTextColor, AutoSize = true, Location = new Point(52, 90) };
+            optimizerToggleButton = new Button { Size = new Size(260, 45), Location = new Point(52, 130), BackColor = primaryAccentColor, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10F, FontStyle.Bold) };
+            optimizerToggleButton.FlatAppearance.BorderSize = 0;
+            optimizerToggleButton.Click += async (s, e) =>
+            {
+                if (replacedPowerSchemes.Count > 0) DeactivateOptimizer();
+                else await ActivateOptimizer();
+            };
+            pnlOptimizerContent.Controls.AddRange(new Control[] { lblOptimizerTitle, optimizerStatusLabel, optimizerToggleButton });
+            UpdateOptimizerStateUI();
+        }
+
+        private void UpdateOptimizerStateUI()
+        {
+            bool applied = replacedPowerSchemes.Count > 0;
+            optimizerStatusLabel.Text = applied ? "Power plan: High performance (optimized)" : "Power plan: unchanged";
+            optimizerToggleButton.Text = applied ? "Revert Optimizations" : "Apply Optimizations";
+        }
+
+        /// <summary>
+        /// Records the active power plan and switches to High performance, flashing the boost
+        /// button while it works.
+        /// </summary>
+        private async Task ActivateOptimizer()
+        {
+            magicBoostFlashCounter = 0;
+            magicBoostFlashTimer.Start();
+            optimizerToggleButton.Enabled = false;
+            try
+            {
+                var (exitCode, output) = await Task.Run(() => RunCommand("powercfg", "/getactivescheme"));
+                var activeScheme = System.Text.RegularExpressions.Regex.Match(output, @"[0-9a-fA-F]{8}(-[0-9a-fA-F]{4}){3}-[0-9a-fA-F]{12}");
+                if (exitCode != 0 || !activeScheme.Success) throw new Exception(output);
+
+                (exitCode, output) = await Task.Run(() => RunCommand("powercfg", "/setactive SCHEME_MIN"));
+                if (exitCode != 0) throw new Exception(output);
+                replacedPowerSchemes.Add(activeScheme.Value);
+            }
+            catch (Exception ex)
+            {
+                ShowCustomMessageBox("Optimizer Error", ex.Message, CustomMessageBoxType.Error);
+            }
+            finally
+            {
+                magicBoostFlashTimer.Stop();
+                optimizerToggleButton.Enabled = true;
+                UpdateOptimizerStateUI();
+                UpdateConnectionStateUI();
+            }
+        }
+
+        private void DeactivateOptimizer()
+        {
+            RevertCurrentlyAppliedOptimizations();
+        }
+
+        /// <summary>
+        /// Restores the recorded power plans, newest first, so the oldest ends active, and forgets them.
+        /// </summary>
+        public void RevertCurrentlyAppliedOptimizations()
+        {
+            for (int i = replacedPowerSchemes.Count - 1; i >= 0; i--)
+            {
+                RunCommand("powercfg", $"/setactive {replacedPowerSchemes[i]}");
+            }
+            replacedPowerSchemes.Clear();
+            UpdateOptimizerStateUI();
+        }
+
+        private string SelectedChatPlatform => Properties.Settings.Default.SelectedChatPlatform;
+
+        private void CreateSettingsContent()
+        {
+            Panel pnlSettingsContent = new Panel { Name = "SettingsContentPanel", BackColor = bgColor, Padding = new Padding(52, 38, 0, 0) };
+            mainContentPanel.Controls.Add(pnlSettingsContent);
+
+            Label lblSettingsTitle = new Label { Text = "Settings", Font = new Font("Segoe UI", 16F, FontStyle.Bold), ForeColor = textColor, AutoSize = true, Location = new Point(52, 38) };
+            Label lblChatPlatform = new Label { Text = "Voice Chat Platform:", Font = new Font("Segoe UI", 10F), ForeColor = textColor, AutoSize = true, Location = new Point(52, 90) };
+            ModernDropDown chatPlatformDropDown = new ModernDropDown { Name = "chatPlatformDropDown", Location = new Point(52, 115), Width = 260, Height = 35, Items = new List<string> { "Discord", "Guilded" }, Font = new Font("Segoe UI", 10F) };
+            chatPlatformDropDown.SelectedIndex = Math.Max(0, chatPlatformDropDown.Items.IndexOf(SelectedChatPlatform));
+            chatPlatformDropDown.SelectedIndexChanged += (s, e) =>
+            {
+                if (chatPlatformDropDown.SelectedItem == null) return;
+                Properties.Settings.Default.SelectedChatPlatform = chatPlatformDropDown.SelectedItem;
+                Properties.Settings.Default.Save();
+                UpdateAndResetVoiceChat();
+            };
+
+            Label lblPttHotkey = new Label { Text = "Push-to-Talk Key (press a key):", Font = new Font("Segoe UI", 10F), ForeColor = textColor, AutoSize = true, Location = new Point(52, 170) };
+            TextBox txtPttHotkey = new TextBox { Name = "pttHotkeyTextBox", Location = new Point(52, 195), Width = 260, ReadOnly = true, BackColor = cardColor, ForeColor = textColor, Font = new Font("Segoe UI", 10F) };
+            txtPttHotkey.Text = string.IsNullOrEmpty(Properties.Settings.Default.PttHotkey) ? Keys.F10.ToString() : Properties.Settings.Default.PttHotkey;
+            txtPttHotkey.KeyDown += (s, e) =>
+            {
+                txtPttHotkey.Text = e.KeyCode.ToString();
+                Properties.Settings.Default.PttHotkey = e.KeyCode.ToString();
+                Properties.Settings.Default.Save();
+                e.SuppressKeyPress = true;
+            };
+
+            pnlSettingsContent.Controls.AddRange(new Control[] { lblSettingsTitle, lblChatPlatform, chatPlatformDropDown, lblPttHotkey, txtPttHotkey });
         }
         #endregion
 

@@ -1,0 +1,27 @@
+using System.Configuration;
+
+namespace NorveNix.Properties
+{
+    internal sealed class Settings : ApplicationSettingsBase
+    {
+        public static Settings Default { get; } = (Settings)Synchronized(new Settings());
+
+        [UserScopedSetting, DefaultSettingValue("-1")]
+        public int LastSelectedCountryIndex { get => (int)this[nameof(LastSelectedCountryIndex)]; set => this[nameof(LastSelectedCountryIndex)] = value; }
+
+        [UserScopedSetting, DefaultSettingValue("-1")]
+        public int LastSelectedServerIndex { get => (int)this[nameof(LastSelectedServerIndex)]; set => this[nameof(LastSelectedServerIndex)] = value; }
+
+        [UserScopedSetting, DefaultSettingValue("")]
+        public string LastSelectedProtocol { get => (string)this[nameof(LastSelectedProtocol)]; set => this[nameof(LastSelectedProtocol)] = value; }
+
+        [UserScopedSetting, DefaultSettingValue("")]
+        public string LastSelectedConnectionMode { get => (string)this[nameof(LastSelectedConnectionMode)]; set => this[nameof(LastSelectedConnectionMode)] = value; }
+
+        [UserScopedSetting, DefaultSettingValue("")]
+        public string PttHotkey { get => (string)this[nameof(PttHotkey)]; set => this[nameof(PttHotkey)] = value; }
+
+        [UserScopedSetting, DefaultSettingValue("Discord")]
+        public string SelectedChatPlatform { get => (string)this[nameof(SelectedChatPlatform)]; set => this[nameof(SelectedChatPlatform)] = value; }
+    }
+}
