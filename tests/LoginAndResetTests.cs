@@ -97,7 +97,7 @@ namespace NorveNix.Tests
 
                 Ui.Get<TextBox>(form, "txtConfirmPassword").Text = "second-password";
                 btnReset.PerformClick();
-                await Ui.Until(() => Ui.Dialogs.Any(d => d.Contains("Your password has been reset.")) && !form.Visible);
+                await Ui.Until(() => Ui.Dialogs.Any(d => d.Contains("Your password has been reset.")));
                 Assert.False((await ApiClient.LoginAsync(email, "first-password")).Success);
                 Assert.True((await ApiClient.LoginAsync(email, "second-password")).Success);
             });

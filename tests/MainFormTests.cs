@@ -210,7 +210,7 @@ namespace NorveNix.Tests
                 Assert.Contains("NorveNix", Ui.StandInState("tunnels.json"));
 
                 boost.PerformClick();
-                await Ui.Until(() => boost.Text == "MAGIC BOOST");
+                await Ui.Until(() => boost.Text == "MAGIC BOOST" && Ui.Get<Button>(form, "optimizerToggleButton").Text == "Apply Optimizations");
                 Assert.Contains("(Balanced)", Ui.ActivePowerPlan());
                 Assert.DoesNotContain("NorveNix", Ui.StandInState("tunnels.json"));
             });

@@ -76,7 +76,7 @@ namespace NorveNix.Tests
             var clock = Stopwatch.StartNew();
             while (!condition())
             {
-                if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in time; dialogs: " + string.Join(" / ", Dialogs));
+                if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in time; dialogs: " + string.Join(" / ", Dialogs) + "; forms: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "+" : "-") + (f.Modal ? "*" : ""))));
                 await Task.Delay(50);
             }
         }
