@@ -69,13 +69,16 @@ namespace NorveNix.Tests
         }
 
         [Fact]
-        public void ResetPasswordInThreeStepsThenTheNewPasswordLogsIn()
+        public void ForgotPasswordResetsInThreeStepsThenTheNewPasswordLogsIn()
         {
             Ui.Run(async () =>
             {
                 string email = await Ui.RegisterAsync("first-password");
-                var form = new ResetPasswordForm();
-                form.Show();
+                var login = new LoginForm();
+                login.Show();
+                login.BeginInvoke(new Action(() => Ui.Call(Ui.Get<LinkLabel>(login, "forgotPasswordLabel"), "OnClick", EventArgs.Empty)));
+                await Ui.Until(() => Application.OpenForms.OfType<ResetPasswordForm>().Any());
+                var form = Application.OpenForms.OfType<ResetPasswordForm>().Single();
                 var txtEmail = Ui.Get<TextBox>(form, "txtEmail");
                 var btnSendCode = Ui.Get<Button>(form, "btnSendCode");
                 btnSendCode.PerformClick();
@@ -97,7 +100,7 @@ namespace NorveNix.Tests
 
                 Ui.Get<TextBox>(form, "txtConfirmPassword").Text = "second-password";
                 btnReset.PerformClick();
-                await Ui.Until(() => Ui.Dialogs.Any(d => d.Contains("Your password has been reset.")));
+                await Ui.Until(() => Ui.Dialogs.Any(d => d.Contains("Your password has been reset.")) && !form.Visible);
                 Assert.False((await ApiClient.LoginAsync(email, "first-password")).Success);
                 Assert.True((await ApiClient.LoginAsync(email, "second-password")).Success);
             });

@@ -59,7 +59,7 @@ namespace NorveNix.Tests
 
         private static void CloseDialogs()
         {
-            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is LoginForm)).ToList())
+            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !(f is LoginForm || f is ResetPasswordForm)).ToList())
             {
                 var texts = form.GetType().GetFields(Members).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(form))
                     .Concat(AllControls(form).Select(c => c.Text)).Prepend(form.Text);
