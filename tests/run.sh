@@ -4,7 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build NorveNix.slnx -c Release
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 work=$(mktemp -d)
 port=${API_PORT:-8765}
 python3 stubs/api_server.py --port "$port" --outbox "$work/outbox.txt" > "$work/api.log" 2>&1 &
