@@ -61,6 +61,10 @@ namespace NorveNix.Tests
                 Assert.Equal(("Germany", "Frankfurt", "de-fra"), (countries.SelectedItem, cities.SelectedItem, Ui.Get<string>(form, "selectedServerCode")));
                 Assert.Equal(new[] { "Frankfurt" }, cities.Items);
 
+                dashboardList.mainButton.PerformClick();
+                Ui.Get<ContextMenuStrip>(dashboardList, "itemsMenu").Items[2].PerformClick();
+                Assert.Equal(("France", "Marseille", "fr-mrs"), (countries.SelectedItem, cities.SelectedItem, Ui.Get<string>(form, "selectedServerCode")));
+
                 countries.SelectedIndex = countries.Items.IndexOf("France");
                 cities.SelectedIndex = 1;
                 Assert.Equal(("France - Marseille", "fr-mrs"), (dashboardList.SelectedItem, Ui.Get<string>(form, "selectedServerCode")));
@@ -241,6 +245,8 @@ namespace NorveNix.Tests
             Ui.Run(async () =>
             {
                 var form = await Ui.OpenMainForm();
+                NorveNix.Properties.Settings.Default.Reload();
+                Assert.Equal("Discord", NorveNix.Properties.Settings.Default.SelectedChatPlatform);
                 Press(form, "settings");
                 Ui.Get<Panel>(form, "sidebar").Controls.OfType<Button>().Single(b => b.Text == "☰").PerformClick();
                 var settings = Panel(form, "SettingsContentPanel");

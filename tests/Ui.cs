@@ -101,7 +101,9 @@ namespace NorveNix.Tests
 
         public static async Task<MainForm> OpenMainForm()
         {
-            NorveNix.Properties.Settings.Default.Reset();
+            // A first start's settings: no user.config yet.
+            foreach (var file in Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).GetFiles("user.config", SearchOption.AllDirectories)) file.Delete();
+            NorveNix.Properties.Settings.Default.Reload();
             var form = new MainForm();
             form.Show();
             await Until(() => Get<ModernDropDown>(form, "countryDropDown").SelectedItem != null);

@@ -6,6 +6,13 @@ namespace NorveNix.Properties
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
 
+        // Mono's provider writes a setting still at its default as empty; setting each to its own value marks it as set.
+        public override void Save()
+        {
+            foreach (SettingsProperty property in Properties) this[property.Name] = this[property.Name];
+            base.Save();
+        }
+
         [UserScopedSetting, DefaultSettingValue("-1")]
         public int LastSelectedCountryIndex { get => (int)this[nameof(LastSelectedCountryIndex)]; set => this[nameof(LastSelectedCountryIndex)] = value; }
 
