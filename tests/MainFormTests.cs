@@ -290,7 +290,12 @@ namespace NorveNix.Tests
         {
             Ui.Run(async () =>
             {
-                var form = await Ui.OpenMainForm();
+                // Started from another folder, as a shortcut may start it: the icon still loads.
+                string installFolder = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = Path.GetTempPath();
+                MainForm form;
+                try { form = await Ui.OpenMainForm(); }
+                finally { Environment.CurrentDirectory = installFolder; }
                 var aiButton = Ui.Get<PictureBox>(form, "floatingAiButton");
                 var pulse = Ui.Get<Timer>(form, "pulseAnimationTimer");
                 Ui.Get<Timer>(form, "aiButtonPulseTimer").Interval = 10;

@@ -64,6 +64,7 @@ namespace NorveNix
                     btn.TextAlign = ContentAlignment.MiddleLeft;
                     btn.Padding = new Padding(15, 0, 0, 0);
                     btn.Font = new Font("Segoe UI", 10, FontStyle.Bold);
+                    btn.Image?.Dispose();
                     btn.Image = null;
 
                     if (buttonName == "voicechat")
@@ -231,6 +232,7 @@ namespace NorveNix
                         if (!sidebarExpanded)
                         {
                             Image sourceImage = Image.FromFile(iconPath);
+                            button.Image?.Dispose();
                             button.Image = new Bitmap(sourceImage, new Size(24, 24));
                             sourceImage.Dispose();
                             button.Text = "";
@@ -471,7 +473,10 @@ namespace NorveNix
             if (autoCloseDelay > 0)
                 msgBox.Show();
             else
+            {
                 msgBox.ShowDialog();
+                msgBox.Dispose();
+            }
         }
         #endregion
 
@@ -561,6 +566,7 @@ namespace NorveNix
                 {
                     string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                     string fullImagePath = Path.Combine(baseDir, imagePath);
+                    Image previousImage = socialStaticPictureBox.Image;
                     if (File.Exists(fullImagePath))
                     {
                         socialStaticPictureBox.Image = Image.FromFile(fullImagePath);
@@ -569,6 +575,7 @@ namespace NorveNix
                     {
                         socialStaticPictureBox.Image = null;
                     }
+                    previousImage?.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -709,7 +716,7 @@ namespace NorveNix
             {
                 Size = new Size(60, 60),
                 BackColor = Color.FromArgb(150, 50, 50, 50),
-                Image = Image.FromFile("ai-icon.png"),
+                Image = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ai-icon.png")),
                 SizeMode = PictureBoxSizeMode.StretchImage,
                 Cursor = Cursors.Hand,
                 Visible = false

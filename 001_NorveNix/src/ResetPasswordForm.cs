@@ -89,7 +89,7 @@ namespace NorveNix
         {
             if (!ctrl.IsDisposed && ctrl.Width > 0 && ctrl.Height > 0)
             {
-                GraphicsPath path = new GraphicsPath();
+                using GraphicsPath path = new GraphicsPath();
                 path.AddArc(0, 0, radius, radius, 180, 90);
                 path.AddArc(ctrl.Width - radius, 0, radius, radius, 270, 90);
                 path.AddArc(ctrl.Width - radius, ctrl.Height - radius, radius, radius, 0, 90);
@@ -106,8 +106,8 @@ namespace NorveNix
             // ?. check.
             Label lbl = (Label)sender;
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            if (lbl.Tag?.ToString() == "active") e.Graphics.FillEllipse(new SolidBrush(Color.FromArgb(155, 89, 182)), lbl.ClientRectangle);
-            else e.Graphics.FillEllipse(new SolidBrush(Color.FromArgb(148, 150, 152)), lbl.ClientRectangle);
+            if (lbl.Tag?.ToString() == "active") using (var brush = new SolidBrush(Color.FromArgb(155, 89, 182))) e.Graphics.FillEllipse(brush, lbl.ClientRectangle);
+            else using (var brush = new SolidBrush(Color.FromArgb(148, 150, 152))) e.Graphics.FillEllipse(brush, lbl.ClientRectangle);
             TextRenderer.DrawText(e.Graphics, lbl.Text, lbl.Font, lbl.ClientRectangle, lbl.ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
