@@ -215,14 +215,14 @@ namespace NorveNix
 
                     return JsonSerializer.Deserialize<ServerDetailsResponse>(body, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 }
-                catch (Exception Exception)
+                catch (Exception ex)
                 {
-                    LogToFile($"GET SERVER DETAILS ERROR (Attempt {attempt})", Exception.Message);
+                    LogToFile($"GET SERVER DETAILS ERROR (Attempt {attempt})", ex.Message);
                     if (attempt == maxRetries)
                     {
-                        var errorMessage = Exception is TaskCanceledException || (Exception.InnerException is TaskCanceledException)
+                        var errorMessage = ex is TaskCanceledException || (ex.InnerException is TaskCanceledException)
                         ? "Connection timed out. Please check your connection and try again."
-                        : "An unexpected error occurred: " + Exception.Message;
+                        : "An unexpected error occurred: " + ex.Message;
                         return new ServerDetailsResponse { Success = false, Message = errorMessage };
                     }
                     await Task.Delay(1000 * attempt);

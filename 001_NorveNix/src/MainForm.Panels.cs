@@ -299,20 +299,20 @@ namespace NorveNix
             else
                 mainContentPanel.RightToLeft = RightToLeft.No;
 
-            string panName = "";
+            string contentPanelName = "";
             switch (panelName)
             {
-                case "dashboard": panName = "DashboardContentPanel"; break;
-                case "optimizer": panName = "OptimizerContentPanel"; break;
-                case "network": panName = "NetworkContentPanel"; break;
-                case "settings": panName = "SettingsContentPanel"; break;
-                case "heroai": panName = "geminiPanel"; break;
-                case "social": panName = "SocialContentPanel"; break;
+                case "dashboard": contentPanelName = "DashboardContentPanel"; break;
+                case "optimizer": contentPanelName = "OptimizerContentPanel"; break;
+                case "network": contentPanelName = "NetworkContentPanel"; break;
+                case "settings": contentPanelName = "SettingsContentPanel"; break;
+                case "heroai": contentPanelName = "geminiPanel"; break;
+                case "social": contentPanelName = "SocialContentPanel"; break;
             }
 
-            if (mainContentPanel.Controls.ContainsKey(panName))
+            if (mainContentPanel.Controls.ContainsKey(contentPanelName))
             {
-                Control panel = mainContentPanel.Controls[panName];
+                Control panel = mainContentPanel.Controls[contentPanelName];
                 panel.Visible = true;
                 panel.BringToFront();
                 panel.Dock = DockStyle.Fill;
@@ -373,7 +373,7 @@ namespace NorveNix
                 FormBorderStyle = FormBorderStyle.None,
                 StartPosition = FormStartPosition.CenterScreen,
                 Size = new Size(350, 150),
-                BackColor = Color.FromArgb(41, 43, 47),
+                BackColor = cardColor,
                 ShowInTaskbar = false,
                 TopMost = true
             };
